@@ -86,31 +86,31 @@ internal static class Bootstrap
                     else throw new ArgumentException("Unknown setup argument: " + arg);
                 }
             }
-            using (Process setup = Process.Start(start))
+            using (Process process = Process.Start(start))
             {
                 if (prepare || play)
                 {
-                    setup.OutputDataReceived += (sender, line) => { if (line.Data != null) Console.WriteLine(line.Data); };
-                    setup.ErrorDataReceived += (sender, line) => { if (line.Data != null) Console.Error.WriteLine(line.Data); };
-                    setup.BeginOutputReadLine();
-                    setup.BeginErrorReadLine();
-                    setup.WaitForExit();
-                    return setup.ExitCode;
+                    process.OutputDataReceived += (sender, line) => { if (line.Data != null) Console.WriteLine(line.Data); };
+                    process.ErrorDataReceived += (sender, line) => { if (line.Data != null) Console.Error.WriteLine(line.Data); };
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                    process.WaitForExit();
+                    return process.ExitCode;
                 }
                 if (hasPayload)
                 {
-                    string errors = setup.StandardError.ReadToEnd();
-                    setup.WaitForExit();
-                    if (setup.ExitCode != 0)
+                    string errors = process.StandardError.ReadToEnd();
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
                     {
                         if (string.IsNullOrWhiteSpace(errors))
-                            errors = "Setup stopped unexpectedly (exit code " + setup.ExitCode + ").";
+                            errors = "Setup stopped unexpectedly (exit code " + process.ExitCode + ").";
                         if (errors.Length > 1800) errors = errors.Substring(0, 1800);
                         if (args.Length == 0)
                             MessageBox.Show(errors, "AMPEDUP! setup failed",
                             MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
-                    return setup.ExitCode;
+                    return process.ExitCode;
                 }
             }
             return 0;
